@@ -20,12 +20,13 @@ foreach (string hex in Console.In.ReadToEnd().Split((char[])null, StringSplitOpt
     stream.receiveBuffer.Add(Convert.ToByte(hex, 16));
 }
 for (stream.receiveStreamUnpack(); stream.receiveSuccess; stream.receiveStreamUnpack()) {
+    stream.getReceiveAckText();
     string line = "frame: cmd " + stream.receiveCmd.ToString("X2") + " id " + stream.receiveId + " data " + hexText(stream.receiveCmdData[..stream.receiveCmdDataSize]);
     if (stream.receiveCmd == dataStreamClass.CMD_readSetting) {
         setting_t setting = (setting_t)stream.structUpdate(typeof(setting_t), stream.setting_GetSize());
         line += " savedFlag " + setting.savedFlag.ToString("X");
     }
-    Console.WriteLine(line);
+    Console.WriteLine(line + " " + stream.ackText);
 }
 Console.WriteLine(stream.receiveBuffer.Count + " bytes left");
 

@@ -154,7 +154,25 @@ namespace gimbal {
             return BytesToStruct(buffer, strType);
         }
 
+        /// <summary>
+        /// Sets sendSuccess when the last unpacked frame answers sendCmd with the same cmd, and
+        /// ackText to the sent command's name and " success!" or " failed!"; "" for an unknown cmd.
+        /// </summary>
         public void getReceiveAckText() {
+            string cmdText;
+
+            sendSuccess = receiveSuccess && (receiveCmd == sendCmd);
+            switch (sendCmd) {
+                case CMD_connect: cmdText = "Connect"; break;
+                case CMD_disconnect: cmdText = "Disconnect"; break;
+                case CMD_readSetting: cmdText = "Read setting"; break;
+                case CMD_saveSetting: cmdText = "Save setting"; break;
+                case CMD_resetSetting: cmdText = "Reset setting"; break;
+                case CMD_readInfo: cmdText = "Read product information"; break;
+                case CMD_beginIap: cmdText = "Begin IAP"; break;
+                default: ackText = ""; return;
+            }
+            ackText = cmdText + (sendSuccess ? " success!" : " failed!");
         }
 
         /// <summary>

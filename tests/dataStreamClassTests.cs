@@ -72,5 +72,25 @@ namespace gimbal {
             stream.receiveStreamUnpack();
             Assert.Null(stream.structUpdate(typeof(setting_t), 2));
         }
+
+        // ack
+        [Fact]
+        public void ackTellsWhetherTheLastFrameAnsweredTheSentCmd() {
+            stream.sendCmd = dataStreamClass.CMD_saveSetting;
+            receive("A1 16 01 00 B8");
+            stream.receiveStreamUnpack();
+            stream.getReceiveAckText();
+            Assert.True(stream.sendSuccess);
+            Assert.Equal("Save setting success!", stream.ackText);
+
+            stream.sendCmd = dataStreamClass.CMD_connect;
+            stream.getReceiveAckText();
+            Assert.False(stream.sendSuccess);
+            Assert.Equal("Connect failed!", stream.ackText);
+
+            stream.sendCmd = 0x99;
+            stream.getReceiveAckText();
+            Assert.Equal("", stream.ackText);
+        }
     }
 }
