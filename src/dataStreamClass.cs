@@ -199,7 +199,7 @@ namespace gimbal {
                     sendBuffer.Add(data[i]);
                     // The payload checksum sums only the payload bytes; the header bytes are not
                     // included.
-                    checkSum += sendBuffer[i + 5];
+                    checkSum += sendBuffer[i + CMD_LEAST_FRAME_SIZE];
                 }
                 sendBuffer.Add(checkSum);
             }
